@@ -1,4 +1,4 @@
-using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -107,10 +107,10 @@ public sealed class Cena
         return c.gameObject;
     }
 
-    /// <summary>Destroys every object, the plug-in included, as quitting the game does.</summary>
+    /// <summary>Destroys every object, newest first and the plug-in last, as quitting the game does.</summary>
     public static void Desmontar()
     {
-        foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+        foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>().Reverse())
             Object.Destroy(go);
     }
 }
