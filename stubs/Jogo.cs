@@ -472,7 +472,7 @@ public class Localization
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 
     public static MessageHud instance;
     public string m_lastMessage;

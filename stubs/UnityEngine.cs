@@ -97,7 +97,7 @@ namespace UnityEngine
         }
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public sealed class GameObject : Object
     {
@@ -385,12 +385,11 @@ namespace UnityEngine
 
         public void SetPositions(Vector3[] positions) =>
             Array.Copy(positions, pontos, Math.Min(positions.Length, pontos.Length));
-        public Vector3 GetPosition(int index) => pontos[index];
     }
 
     public enum KeyCode
     {
-        None, E, UpArrow, DownArrow, RightArrow, LeftArrow,
+        None, UpArrow, DownArrow, RightArrow, LeftArrow,
         RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, Mouse0
     }
 
@@ -506,5 +505,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off }
 }

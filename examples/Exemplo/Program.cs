@@ -8,8 +8,9 @@ internal static class Program
 {
     private static void Main()
     {
-        // A fresh settings folder each run, so the grid starts at its default size.
-        Cena.Carregar(Path.Combine(Path.GetTempPath(), "weltalix-" + Guid.NewGuid().ToString("N")));
+        // A fresh settings folder each run, so the grid starts at its default size; removed at the end.
+        string pasta = Path.Combine(Path.GetTempPath(), "weltalix-" + Guid.NewGuid().ToString("N"));
+        Cena.Carregar(pasta);
         Cena cena = Cena.Montar();
         Player jogador = cena.Jogador;
 
@@ -61,6 +62,7 @@ internal static class Program
         ZInput.Release(KeyCode.LeftShift);
 
         Cena.Desmontar();
+        Directory.Delete(pasta, true);
     }
 
     private static int Plantadas() =>
