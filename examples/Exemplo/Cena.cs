@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
@@ -106,6 +107,14 @@ public sealed class Cena
         c.gameObject.AddComponent<B>();
         return c.gameObject;
     }
+
+    /// <summary>The grid's clones of the ghost.</summary>
+    public static List<Piece> Copias() =>
+        Resources.FindObjectsOfTypeAll<Piece>().Where(p => p.name.EndsWith("(grade)")).ToList();
+
+    /// <summary>Plants standing in the world: ghosts and clones have no network object.</summary>
+    public static int Plantadas() =>
+        Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Count(p => p.m_nview.IsValid());
 
     /// <summary>Destroys every object, newest first and the plug-in last, as quitting the game does.</summary>
     public static void Desmontar()

@@ -36,19 +36,19 @@ internal static class Program
 
         Console.WriteLine("== Ghost update");
         Engine.Frame();
-        var copias = Resources.FindObjectsOfTypeAll<Piece>().Where(p => p.name.EndsWith("(grade)")).ToList();
+        var copias = Cena.Copias();
         LineRenderer contorno = Resources.FindObjectsOfTypeAll<LineRenderer>().First();
         Console.WriteLine("good slots: {0} of {1}, outline {2} with {3} points",
             copias.Count(p => !p.m_invalidPlacementHighlight) + 1, copias.Count + 1,
             contorno.startColor, contorno.positionCount);
 
         Console.WriteLine("== Placement");
-        int antes = Plantadas();
+        int antes = Cena.Plantadas();
         ZInput.Press(KeyCode.Mouse0);
         Engine.Frame();
         ZInput.Release(KeyCode.Mouse0);
         Console.WriteLine("plants placed: {0}, seeds left: {1}, stamina left: {2}",
-            Plantadas() - antes, jogador.CountItems("CarrotSeeds"), jogador.m_stamina);
+            Cena.Plantadas() - antes, jogador.CountItems("CarrotSeeds"), jogador.m_stamina);
 
         Console.WriteLine("== Area harvest (Shift held)");
         var cultivos = Enumerable.Range(0, 16).Select(i => Cena.Por(cena.Cultivo,
@@ -64,7 +64,4 @@ internal static class Program
         Cena.Desmontar();
         Directory.Delete(pasta, true);
     }
-
-    private static int Plantadas() =>
-        UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Count(p => p.m_nview.IsValid());
 }

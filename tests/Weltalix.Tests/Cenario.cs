@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -39,12 +38,6 @@ namespace Weltalix.Tests
             Engine.Frame();
             foreach (KeyCode k in teclas) ZInput.Release(k);
         }
-
-        protected static List<Piece> Copias() =>
-            Resources.FindObjectsOfTypeAll<Piece>().Where(p => p.name.EndsWith("(grade)")).ToList();
-
-        protected static int Plantadas() =>
-            UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Count(p => p.m_nview.IsValid());
 
         protected static Color Contorno() => Resources.FindObjectsOfTypeAll<LineRenderer>().Single().startColor;
 

@@ -38,7 +38,7 @@ namespace Weltalix.Tests
             Vector3 origem = Jogador.m_placementGhost.transform.position;
             Vector3 frente = new Vector3(0.7071f, 0f, 0.7071f), direita = new Vector3(0.7071f, 0f, -0.7071f);
             var vagas = new[] { (0, 1), (0, 2), (1, 0), (1, 1), (1, 2) };
-            var copias = Copias();
+            var copias = Cena.Copias();
             Assert.Equal(vagas.Length, copias.Count);
             for (int k = 0; k < vagas.Length; k++)
                 Perto(origem + frente * vagas[k].Item1 + direita * vagas[k].Item2, copias[k].transform.position);
@@ -70,7 +70,7 @@ namespace Weltalix.Tests
                 case "fantasma": cena.Chao.m_cultivatedMin.x = 0.5f; break;
             }
             Engine.Frame();
-            Assert.True(Copias().Single().m_invalidPlacementHighlight);
+            Assert.True(Cena.Copias().Single().m_invalidPlacementHighlight);
             Assert.Equal(caso == "fantasma" ? Color.red : Color.yellow, Contorno());
         }
 
@@ -94,7 +94,7 @@ namespace Weltalix.Tests
             Vector3 fantasma = Jogador.m_placementGhost.transform.position;
             Perto(encaixa ? new Vector3(-0.3f, 32f, -2.4f) : new Vector3(0f, 32f, -2f), fantasma);
             if (encaixa)
-                Perto(new Vector3(-1.3f, 32f, -2.4f), Copias().Single().transform.position);
+                Perto(new Vector3(-1.3f, 32f, -2.4f), Cena.Copias().Single().transform.position);
         }
 
         [Fact]
@@ -104,7 +104,7 @@ namespace Weltalix.Tests
             Plugin.Colunas.Value = 3;
             Engine.Frame();
             Apertar(KeyCode.Mouse0);
-            Assert.Equal(9, Plantadas());
+            Assert.Equal(9, Cena.Plantadas());
             Assert.Equal(11, Jogador.CountItems("CarrotSeeds"));
             Assert.Equal(55f, Jogador.m_stamina);
             Assert.Equal(92f, Jogador.m_rightItem.m_durability);
@@ -128,7 +128,7 @@ namespace Weltalix.Tests
             }
             Engine.Frame();
             Apertar(KeyCode.Mouse0);
-            Assert.Equal(plantas, Plantadas());
+            Assert.Equal(plantas, Cena.Plantadas());
             Assert.Equal(mensagem, MessageHud.instance.m_lastMessage);
             if (caso == "gratis")
                 Assert.Equal(20, Jogador.CountItems("CarrotSeeds"));

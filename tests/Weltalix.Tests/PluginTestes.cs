@@ -18,11 +18,11 @@ namespace Weltalix.Tests
             Apertar(KeyCode.UpArrow);
             Assert.Contains("Linhas = 2", Arquivo());
             Engine.Frame();
-            Assert.Single(Copias());
+            Assert.Single(Cena.Copias());
             Assert.Single(Resources.FindObjectsOfTypeAll<LineRenderer>());
 
             Object.Destroy(Object.FindObjectsByType<Plugin>(FindObjectsSortMode.None).Single().gameObject);
-            Assert.Empty(Copias());
+            Assert.Empty(Cena.Copias());
             Assert.Empty(Resources.FindObjectsOfTypeAll<LineRenderer>());
             Assert.Empty(Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners));
         }
