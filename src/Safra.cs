@@ -39,20 +39,20 @@ namespace Weltalix
             }
         }
 
-        internal static void Montar(ZNetScene __instance)
+        internal static void Montar(ZNetScene cena)
         {
             Cultivos.Clear();
             Mel.Clear();
             MudaPorColheita.Clear();
 
-            var alvosDaMuda = new List<string>();
-            foreach (GameObject pf in __instance.m_prefabs)
+            var itensColhiveis = new List<string>();
+            foreach (GameObject pf in cena.m_prefabs)
             {
                 if (pf == null) continue;
                 var plant = pf.GetComponent<Plant>();
                 if (plant != null && plant.m_grownPrefabs != null)
                 {
-                    Piece pl = pf.GetComponent<Piece>();
+                    Piece muda = pf.GetComponent<Piece>();
                     foreach (GameObject grown in plant.m_grownPrefabs)
                     {
                         var pk = grown != null ? grown.GetComponent<Pickable>() : null;
@@ -61,22 +61,22 @@ namespace Weltalix
                         // Maps a grown prefab's name to the piece that plants it, only for
                         // one-shot pickables with no respawn time. The first plant found for a
                         // name is kept.
-                        if (pl != null && pk.m_respawnTimeMinutes <= 0f
+                        if (muda != null && pk.m_respawnTimeMinutes <= 0f
                             && !MudaPorColheita.ContainsKey(grown.name))
-                            MudaPorColheita[grown.name] = pl;
+                            MudaPorColheita[grown.name] = muda;
                     }
                 }
 
                 var pk0 = pf.GetComponent<Pickable>();
                 if (pk0 != null && pk0.m_itemPrefab != null)
-                    alvosDaMuda.Add(pk0.m_itemPrefab.name);
+                    itensColhiveis.Add(pk0.m_itemPrefab.name);
 
                 var bh = pf.GetComponent<Beehive>();
                 if (bh != null && bh.m_honeyItem != null)
                     Mel.Add(bh.m_honeyItem.gameObject.name);
             }
             // Rules are made for every pickable item in the scene, not only crops and honey.
-            Plugin.CriarRegrasDeItens(alvosDaMuda.Concat(Cultivos).Concat(Mel));
+            Plugin.CriarRegrasDeItens(itensColhiveis.Concat(Cultivos).Concat(Mel));
         }
     }
 
@@ -174,7 +174,7 @@ namespace Weltalix
                 float raio = Sincronia.Raio;
                 float r2 = raio * raio;
                 bool mesmoTipo =
-                    Sincronia.Valor<EstiloColheita>(Plugin.Estilo) == EstiloColheita.SameType;
+                    Sincronia.Valor(Plugin.Estilo) == EstiloColheita.SameType;
 
                 // Destroyed Unity objects compare equal to null, so stale entries are dropped
                 // before the scans read them.
