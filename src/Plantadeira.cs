@@ -44,8 +44,8 @@ namespace Weltalix
         /// Held state of the modifier key and of its other-side pair from Par, kept from key-down
         /// and key-up events.
         /// </summary>
-        private static bool presoA;
-        private static bool presoB;
+        private static bool modPreso;
+        private static bool parPreso;
         /// <summary>
         /// Layer mask shared by every overlap query. It is built on the first call and cached in
         /// mascara, where -1 means not built yet.
@@ -264,18 +264,18 @@ namespace Weltalix
             p.m_placementStatus = ok ? Player.PlacementStatus.Valid : Player.PlacementStatus.MoreSpace;
             p.SetPlacementGhostValid(ok);
         }
-        private static void VirarParaOLadoLivre(Vector3 @base, float passo,
+        private static void VirarParaOLadoLivre(Vector3 origem, float passo,
             ref Vector3 frente, ref Vector3 direita)
         {
             // A vaga seguinte já tem planta e o outro lado não: vira a fileira.
             if (plantadas.Count == 0) return;
             // plantadas here is what Encaixar gathered around the ghost before snapping. Flipping
             // happens only along an axis that has more than one slot.
-            if (LinhasUso > 1 && Ocupado(@base + frente * passo, passo)
-                && !Ocupado(@base - frente * passo, passo))
+            if (LinhasUso > 1 && Ocupado(origem + frente * passo, passo)
+                && !Ocupado(origem - frente * passo, passo))
                 frente = -frente;
-            if (ColunasUso > 1 && Ocupado(@base + direita * passo, passo)
-                && !Ocupado(@base - direita * passo, passo))
+            if (ColunasUso > 1 && Ocupado(origem + direita * passo, passo)
+                && !Ocupado(origem - direita * passo, passo))
                 direita = -direita;
         }
 
@@ -327,13 +327,13 @@ namespace Weltalix
         internal static void LerTeclas(Player p)
         {
             KeyCode mod = Plugin.Modificador.Value;
-            KeyCode fixo = Par(mod);
+            KeyCode par = Par(mod);
             // Held state comes from down and up events rather than polling.
-            if (ZInput.GetKeyDown(mod, false)) presoA = true;
-            if (ZInput.GetKeyUp(mod, false)) presoA = false;
-            if (ZInput.GetKeyDown(fixo, false)) presoB = true;
-            if (ZInput.GetKeyUp(fixo, false)) presoB = false;
-            if (!EhPlanta(p.GetSelectedPiece()) || (!presoA && !presoB))
+            if (ZInput.GetKeyDown(mod, false)) modPreso = true;
+            if (ZInput.GetKeyUp(mod, false)) modPreso = false;
+            if (ZInput.GetKeyDown(par, false)) parPreso = true;
+            if (ZInput.GetKeyUp(par, false)) parPreso = false;
+            if (!EhPlanta(p.GetSelectedPiece()) || (!modPreso && !parPreso))
                 return;
             int maximo = Sincronia.Valor(Plugin.MaximoPorLado);
             int linhas = LinhasUso, colunas = ColunasUso;
@@ -492,11 +492,11 @@ namespace Weltalix
             finally { ZNetView.m_forceDisableInit = impedido; }
             copia.name = fantasma.name + " (grade)";
 
-            foreach (Plant t in copia.GetComponentsInChildren<Plant>(true))
-                Object.DestroyImmediate(t);
+            foreach (Plant p in copia.GetComponentsInChildren<Plant>(true))
+                Object.DestroyImmediate(p);
 
-            foreach (ZNetView m in copia.GetComponentsInChildren<ZNetView>(true))
-                Object.DestroyImmediate(m);
+            foreach (ZNetView v in copia.GetComponentsInChildren<ZNetView>(true))
+                Object.DestroyImmediate(v);
 
             foreach (MaterialManNotifier n in copia.GetComponentsInChildren<MaterialManNotifier>(true))
                 Object.DestroyImmediate(n);
@@ -599,7 +599,6 @@ namespace Weltalix
                         Object.Destroy(sobra);
                 }
                 bool ativo = fantasma.activeSelf;
-                bool status = __instance.m_placementStatus == Player.PlacementStatus.Valid;
                 Vector3 origem = fantasma.transform.position;
                 Quaternion rot = fantasma.transform.rotation;
                 vagas.Clear();
@@ -614,7 +613,7 @@ namespace Weltalix
                             continue;
                         Vector3 pos = origem + frente * (i * passo) + direita * (j * passo);
                         // An extra slot can only be good when the main ghost is visible and valid.
-                        bool ok = ativo && status && VagaBoa(ref pos, peca, planta);
+                        bool ok = ativo && valido && VagaBoa(ref pos, peca, planta);
                         GameObject copia = copias[usada++];
                         copia.transform.SetPositionAndRotation(pos, rot);
                         bool mostrar = ativo && (ok || !Plugin.EsconderInvalidas.Value);
@@ -634,7 +633,7 @@ namespace Weltalix
                 }
                 // Outline color is invalid when the main ghost is invalid, valid when every extra
                 // slot is good, and partial otherwise.
-                Color cor = !status ? Plugin.CorInvalida.Value
+                Color cor = !valido ? Plugin.CorInvalida.Value
                     : boas == vagas.Count ? Plugin.CorValida.Value : Plugin.CorParcial.Value;
                 Marcas.Contorno(origem, frente, direita, passo, LinhasUso, ColunasUso, cor);
             }
